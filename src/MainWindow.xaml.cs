@@ -84,7 +84,7 @@ namespace BCprogressBar
                 return;
             }
 
-            OpenRegistryAndGetInitialValues();
+            if (!OpenRegistryAndGetInitialValues()) return;
             startTime = DateTime.Now;
 
             restartAfterCancel = false;
@@ -121,22 +121,23 @@ namespace BCprogressBar
             }
         }
 
-        private void OpenRegistryAndGetInitialValues()
+        private Boolean OpenRegistryAndGetInitialValues()
         {
             try
             {
                 string s2 = Regkey.GetValue("MaxTime").ToString();
 
-                maxTimeOperationInMinutes = Convert.ToInt16(s2);
+                maxTimeOperationInMinutes = Convert.ToInt32(s2);
 
                 SetDataFromRegistry();
+                return true;
             }
             catch (Exception e)
             {
                 MessageBox.Show("Błąd odczytu danych z rejestrów na starcie. \n" + e, windowName, MessageBoxButton.OK, MessageBoxImage.Hand);
 
                 CloseWindow();
-                throw;
+                return false;
             }
         }
         #endregion
@@ -155,9 +156,9 @@ namespace BCprogressBar
                 s3 = "";
             }
 
-            start = Convert.ToInt16(s);
-            total = Convert.ToInt16(s1);
-            progress = (total != 0) ? start * 100 / total : 0;
+            start = Convert.ToInt32(s);
+            total = Convert.ToInt32(s1);
+            progress = (total != 0) ? (int)(start * 100L / total) : 0;
 
             infoText = s3;
         }
@@ -194,6 +195,7 @@ namespace BCprogressBar
                             Regkey.SetValue("CzyAnuluj", "1");
 
                             CloseWindow();
+                            return;
                         }
                     }
 
