@@ -125,9 +125,7 @@ namespace BCprogressBar
         {
             try
             {
-                string s2 = Regkey.GetValue("MaxTime").ToString();
-
-                maxTimeOperationInMinutes = Convert.ToInt32(s2);
+                maxTimeOperationInMinutes = Convert.ToInt32(Regkey.GetValue("MaxTime").ToString());
 
                 SetDataFromRegistry();
                 return true;
@@ -144,23 +142,23 @@ namespace BCprogressBar
 
         private void SetDataFromRegistry()
         {
-            string s = Regkey.GetValue("Val").ToString();
-            string s1 = Regkey.GetValue("Max").ToString();
-            string s3;
+            string val = Regkey.GetValue("Val").ToString();
+            string max = Regkey.GetValue("Max").ToString();
+            string txt;
             if (Regkey.GetValue("Txt") != null)
             {
-                s3 = Regkey.GetValue("Txt").ToString();
+                txt = Regkey.GetValue("Txt").ToString();
             }
             else
             {
-                s3 = "";
+                txt = "";
             }
 
-            start = Convert.ToInt32(s);
-            total = Convert.ToInt32(s1);
+            start = Convert.ToInt32(val);
+            total = Convert.ToInt32(max);
             progress = (total != 0) ? (int)(start * 100L / total) : 0;
 
-            infoText = s3;
+            infoText = txt;
         }
 
         #region checking
