@@ -103,15 +103,7 @@ namespace BCprogressBar
         {
             if (registryPathExist)
             {
-                int a;
-                if (Regkey.GetValue("Left") == null) a = 0;
-                else a = 1;
-
-                int b;
-                if (Regkey.GetValue("Top") == null) b = 0;
-                else b = 1;
-
-                if (a*b == 1)
+                if (Regkey.GetValue("Left") != null && Regkey.GetValue("Top") != null)
                 {
                     this.WindowStartupLocation = WindowStartupLocation.Manual;
                     this.Left = Convert.ToDouble(Regkey.GetValue("Left").ToString());
